@@ -74,11 +74,11 @@ namespace SnmpSharpNet
         public Dictionary<Oid, AsnType> Get(SnmpVersion version, string[] oids)
         {
             int requestId = new Random().Next(1, int.MaxValue);
-            MemoryStream bindings = new MemoryStream();
+            List<byte[]> bindings = new List<byte[]>();
             foreach (string oid in oids)
-                WriteTlv(bindings, 0x30, Concat(Tlv(0x06, EncodeOid(oid)), Tlv(0x05, new byte[0])));
+                bindings.Add(Tlv(0x30, Concat(Tlv(0x06, EncodeOid(oid)), Tlv(0x05, new byte[0]))));
             byte[] pdu = Concat(Tlv(0x02, EncodeInt(requestId)), Tlv(0x02, EncodeInt(0)), Tlv(0x02, EncodeInt(0)),
-                Tlv(0x30, bindings.ToArray()));
+                Tlv(0x30, Concat(bindings.ToArray())));
             byte[] message = Tlv(0x30, Concat(Tlv(0x02, EncodeInt((int)version)),
                 Tlv(0x04, Encoding.ASCII.GetBytes(community)), Tlv(0xA0, pdu)));
 
@@ -204,12 +204,6 @@ namespace SnmpSharpNet
         private static byte[] Tlv(byte tag, byte[] value)
         {
             MemoryStream stream = new MemoryStream();
-            WriteTlv(stream, tag, value);
-            return stream.ToArray();
-        }
-
-        private static void WriteTlv(MemoryStream stream, byte tag, byte[] value)
-        {
             stream.WriteByte(tag);
             if (value.Length < 0x80)
                 stream.WriteByte((byte)value.Length);
@@ -224,6 +218,7 @@ namespace SnmpSharpNet
                 stream.Write(length, skip, 4 - skip);
             }
             stream.Write(value, 0, value.Length);
+            return stream.ToArray();
         }
 
         private static byte[] ReadTlv(byte[] data, ref int pos, byte tag)
