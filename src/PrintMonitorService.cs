@@ -36,10 +36,10 @@ namespace PrintMonitorService
         public ProjectInstaller()
         {
             InitializeComponent();
-            this.AfterInstall += ServiceInstaller1_AfterInstall;
+            this.AfterInstall += ProjectInstaller_AfterInstall;
         }
 
-        private void ServiceInstaller1_AfterInstall(object sender, System.Configuration.Install.InstallEventArgs e)
+        private void ProjectInstaller_AfterInstall(object sender, System.Configuration.Install.InstallEventArgs e)
         {
             // This finds the service by the installer's name, which must match ServiceName in
             // PrintMonitorService.
@@ -466,9 +466,9 @@ namespace PrintMonitorService
             NameValueCollection result = new NameValueCollection();
             using (WebClient client = new WebClient())
             {
-                Byte[] testPostData = System.Text.Encoding.UTF8.GetBytes(data);
+                Byte[] postData = System.Text.Encoding.UTF8.GetBytes(data);
 
-                Byte[] responseBytes = client.UploadData(url, "POST", testPostData);
+                Byte[] responseBytes = client.UploadData(url, "POST", postData);
 
                 // The reply is read as a query string. Keys the server omits come back as null.
                 result = HttpUtility.ParseQueryString(System.Text.Encoding.UTF8.GetString(responseBytes, 0, responseBytes.Length));
