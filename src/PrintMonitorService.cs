@@ -219,7 +219,7 @@ namespace PrintMonitorService
             return ipsList;
         }
 
-        public static bool scanAllNetowrk()
+        public static bool scanAllNetwork()
         {
             return bool.Parse(configData["scan"]["all"]);
         }
@@ -320,7 +320,7 @@ namespace PrintMonitorService
             // the scanned range is probed twice.
             List<string> Ips = PM_Config.getIPsList();
 
-            if (PM_Config.scanAllNetowrk())
+            if (PM_Config.scanAllNetwork())
             {
                 string manual = PM_Config.getIpFixed(1).Trim();
                 string manual2 = PM_Config.getIpFixed(2).Trim();
@@ -375,9 +375,9 @@ namespace PrintMonitorService
                 string SNMPvalue = result[OID]; //ej: 1.3.6.1.4.1.38526.13 HP M227
                 foreach (string OIDIndexValue in OIDsIndex)
                 {
-                    int OIDIndexValueLenght = OIDIndexValue.Length;
-                    if (OIDIndexValueLenght <= SNMPvalue.Length)
-                        if (SNMPvalue.Substring(0, OIDIndexValueLenght) == OIDIndexValue)
+                    int OIDIndexValueLength = OIDIndexValue.Length;
+                    if (OIDIndexValueLength <= SNMPvalue.Length)
+                        if (SNMPvalue.Substring(0, OIDIndexValueLength) == OIDIndexValue)
                             return OIDIndexValue; //Ej: 1.3.6.1.4.1.38526
                 }
             }
