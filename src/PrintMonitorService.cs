@@ -273,7 +273,6 @@ namespace PrintMonitorService
                 // the whole scan with a log line.
                 if (int.Parse(response["response"]) != 0) throw new Exception("Reseller Key or Agent Key security issues: " + (response["response"]));
                 string session = (response["session"]);
-                string r_key = (response["r_key"]);
                 string a_key = (response["a_key"]);
                 // The server-issued agent key is written to config.ini only when the stored one is
                 // blank. A key already set is never replaced.
@@ -512,7 +511,7 @@ namespace PrintMonitorService
             {
                 // OIDs go out as parameter names unescaped, since dotted digits need no escaping.
                 // Only the values are escaped.
-                data = data + "&"+kvp.Key.ToString()+"=" + Uri.EscapeDataString(kvp.Value.ToString());
+                data = data + "&"+kvp.Key+"=" + Uri.EscapeDataString(kvp.Value);
             }
 
             return API(request_url, data);
